@@ -6,6 +6,8 @@ internal partial class Module1
     private const int Success = 0;
     private const int NotSupported = -2;
     private const int OutOfMemory = -10;
+    private const int InvalidJob = -3;
+    private const int SchedulerError = -4;
     private const int SOCKET_ERROR = -1;
 
     private const int JobStatePending = 1;
@@ -17,6 +19,7 @@ internal partial class Module1
     private const int JobWaitOffset = 16;
     private const int JobMpiRootOffset = 24;
     private const int JobNodeCountOffset = 28;
+    private const int JobNodeListOffset = 32;
     private const int JobAuxString1Offset = 36;
     private const int JobAuxString2Offset = 40;
     private const int JobUnitTypeOffset = 44;
@@ -31,9 +34,12 @@ internal partial class Module1
     private const int JobTotalTimeOffset = 80;
     private const int JobStatusOffset = 84;
     private const int JobResourceCountOffset = 88;
+    private const int JobResourceListOffset = 92;
     private const int JobTaskListOffset = 96;
+    private const int JobStateSize = 100;
 
     private const int TaskListNextOffset = 4;
+    private const int TaskListNodeSize = 8;
 
     private const int TaskIdOffset = 4;
     private const int TaskAuxString1Offset = 12;
@@ -50,12 +56,15 @@ internal partial class Module1
     private const int TaskSocketPortOffset = 60;
     private const int TaskEnvListOffset = 64;
     private const int TaskResourceCountOffset = 68;
+    private const int TaskResourceListOffset = 72;
+    private const int TaskStateSize = 76;
 
     private const int TaskEnvNextOffset = 8;
 
     private const int LoginNameOffset = 0;
     private const int LoginPasswordOffset = 4;
     private const int LoginDomainOffset = 8;
+    private const int LoginInfoSize = 12;
 
     private const int AuthHaveCredentialsOffset = 0;
     private const int AuthHaveContextOffset = 4;
@@ -217,14 +226,30 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe hostent* gethostbyname(sbyte* name);
 
+    // The offsets are those of a 32-bit process: every 4-byte slot takes a pointer's size here.
+    private static unsafe int Scaled(int offset)
+    {
+        return offset * sizeof(void*) / 4;
+    }
+
     private static unsafe int* IntAt(void* structure, int offset)
     {
-        return (int*)((byte*)structure + offset);
+        return (int*)((byte*)structure + Scaled(offset));
     }
 
     private static unsafe void** PtrAt(void* structure, int offset)
     {
-        return (void**)((byte*)structure + offset);
+        return (void**)((byte*)structure + Scaled(offset));
+    }
+
+    private static unsafe void* AllocZeroed(int size)
+    {
+        void* memory = malloc((uint)Scaled(size));
+        if (memory != null)
+        {
+            NativeMemory.Clear(memory, (nuint)Scaled(size));
+        }
+        return memory;
     }
 
     private static unsafe void FreeAndClear(void* structure, int offset)
@@ -264,6 +289,18 @@ internal partial class Module1
         return Success;
     }
 
+    internal static unsafe int wlm_JobInitState(void** jst)
+    {
+        void* job = AllocZeroed(JobStateSize);
+        *jst = job;
+        if (job == null)
+        {
+            return OutOfMemory;
+        }
+        *IntAt(job, JobStateOffset) = JobStatePending;
+        return Success;
+    }
+
     internal static unsafe int wlm_JobFreeState(void** jst)
     {
         void* job = *jst;
@@ -296,6 +333,31 @@ internal partial class Module1
         *jst = null;
         free(clusterName);
         clusterName = null;
+        return Success;
+    }
+
+    internal static unsafe int wlm_TaskInitState(void* jst, void** tst)
+    {
+        void* task = AllocZeroed(TaskStateSize);
+        void* node = AllocZeroed(TaskListNodeSize);
+        if (task == null || node == null)
+        {
+            free(task);
+            free(node);
+            return OutOfMemory;
+        }
+
+        int taskId = 1;
+        void** last = PtrAt(jst, JobTaskListOffset);
+        while (*last != null)
+        {
+            last = PtrAt(*last, TaskListNextOffset);
+            taskId++;
+        }
+        *IntAt(task, TaskIdOffset) = taskId;
+        *PtrAt(node, 0) = task;
+        *last = node;
+        *tst = task;
         return Success;
     }
 
@@ -737,7 +799,7 @@ internal partial class Module1
 
     internal static unsafe _lordatro_login_info* AllocLoginInfo(sbyte* name, sbyte* pass, sbyte* domain)
     {
-        _lordatro_login_info* info = (_lordatro_login_info*)malloc(12u);
+        _lordatro_login_info* info = (_lordatro_login_info*)malloc((uint)Scaled(LoginInfoSize));
         *PtrAt(info, LoginNameOffset) = _strdup(name);
         *PtrAt(info, LoginPasswordOffset) = _strdup(pass);
         *PtrAt(info, LoginDomainOffset) = _strdup(domain);
@@ -750,18 +812,18 @@ internal partial class Module1
         *IntAt(cpak, AuthHaveContextOffset) = 0;
         *IntAt(cpak, AuthReserved1Offset) = 0;
         *IntAt(cpak, AuthReserved2Offset) = 0;
-        *IntAt(cpak, AuthHandleOffset) = 0;
+        *PtrAt(cpak, AuthHandleOffset) = null;
     }
 
     internal static unsafe void DeleteSecPackage(_lordatro_auth_package* cpak)
     {
         if (*IntAt(cpak, AuthHaveContextOffset) != 0)
         {
-            DeleteSecurityContext((_SecHandle*)((byte*)cpak + AuthContextHandleOffset));
+            DeleteSecurityContext((_SecHandle*)PtrAt(cpak, AuthContextHandleOffset));
         }
         if (*IntAt(cpak, AuthHaveCredentialsOffset) != 0)
         {
-            FreeCredentialsHandle((_SecHandle*)((byte*)cpak + AuthCredentialsHandleOffset));
+            FreeCredentialsHandle((_SecHandle*)PtrAt(cpak, AuthCredentialsHandleOffset));
         }
         void* handle = *PtrAt(cpak, AuthHandleOffset);
         if (handle != null)
