@@ -32,7 +32,7 @@ internal partial class Module1
     private static unsafe void FreeStringArray(void* structure, int countOffset, int arrayOffset)
     {
         sbyte** array = (sbyte**)*PtrAt(structure, arrayOffset);
-        for (int i = 0; array != null && i < *IntAt(structure, countOffset); i++)
+        for (int i = 0; i < *IntAt(structure, countOffset); i++)
         {
             free(array[i]);
         }
