@@ -40,7 +40,7 @@ internal static unsafe class Program
 
         int status;
         Check("wlm_JobGetStatus", Module1.wlm_JobGetStatus(job, &status, 1));
-        while (status == (int)JobState.Configuring || status == (int)JobState.Running)
+        while (status != (int)JobState.Finished && status != (int)JobState.Failed && status != (int)JobState.Canceled)
         {
             Thread.Sleep(100);
             Check("wlm_JobGetStatus", Module1.wlm_JobGetStatus(job, &status, 1));

@@ -113,7 +113,7 @@ internal partial class Module1
             if (*IntAt(jst, JobWaitOffset) != 0)
             {
                 job.Refresh();
-                while (job.State == JobState.Configuring)
+                while (job.State == JobState.Configuring || job.State == JobState.Queued)
                 {
                     Sleep(100);
                     job.Refresh();

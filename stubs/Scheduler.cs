@@ -1,11 +1,13 @@
 // Stand-in for Microsoft's HPC Pack scheduler API (Microsoft.Hpc.Scheduler) and its head node,
 // which no registry serves. This machine is the cluster's one node: submitted jobs are kept in
-// memory for the process and each task's command line runs here under /bin/sh -c.
+// memory for the process and wait in the queue for the head node's scheduling pass, then each
+// task's command line runs here under /bin/sh -c.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.Hpc.Scheduler.Properties;
 
 namespace Microsoft.Hpc.Scheduler.Properties
@@ -13,6 +15,7 @@ namespace Microsoft.Hpc.Scheduler.Properties
     public enum JobState
     {
         Configuring,
+        Queued,
         Running,
         Finished,
         Failed,
@@ -136,7 +139,7 @@ namespace Microsoft.Hpc.Scheduler
         public void SubmitJob(ISchedulerJob job, string username, string password)
         {
             Jobs.Add((SchedulerJob)job);
-            ((SchedulerJob)job).Start(Jobs.Count);
+            ((SchedulerJob)job).Queue(Jobs.Count);
         }
 
         public ISchedulerJob OpenJob(int id)
@@ -208,7 +211,11 @@ namespace Microsoft.Hpc.Scheduler
 
     internal class SchedulerJob : ISchedulerJob
     {
+        // The head node's scheduling pass, which starts the jobs that wait in its queue.
+        private const int SchedulingPassMilliseconds = 100;
+
         private readonly List<SchedulerTask> tasks = new List<SchedulerTask>();
+        private bool queued;
         private bool started;
         private bool canceled;
 
@@ -237,21 +244,28 @@ namespace Microsoft.Hpc.Scheduler
         // The state is read when the job is opened or refreshed, as from a head node.
         public void Refresh()
         {
-            if (canceled)
+            lock (tasks)
             {
-                State = JobState.Canceled;
-            }
-            else if (!started)
-            {
-                State = JobState.Configuring;
-            }
-            else if (tasks.Any(task => task.State == TaskState.Running))
-            {
-                State = JobState.Running;
-            }
-            else
-            {
-                State = tasks.Any(task => task.State == TaskState.Failed) ? JobState.Failed : JobState.Finished;
+                if (canceled)
+                {
+                    State = JobState.Canceled;
+                }
+                else if (!queued)
+                {
+                    State = JobState.Configuring;
+                }
+                else if (!started)
+                {
+                    State = JobState.Queued;
+                }
+                else if (tasks.Any(task => task.State == TaskState.Running))
+                {
+                    State = JobState.Running;
+                }
+                else
+                {
+                    State = tasks.Any(task => task.State == TaskState.Failed) ? JobState.Failed : JobState.Finished;
+                }
             }
         }
 
@@ -277,29 +291,48 @@ namespace Microsoft.Hpc.Scheduler
 
         public void CancelTask(ITaskId taskId)
         {
-            ((SchedulerTask)OpenTask(taskId)).Cancel();
+            lock (tasks)
+            {
+                ((SchedulerTask)OpenTask(taskId)).Cancel();
+            }
         }
 
-        internal void Start(int id)
+        internal void Queue(int id)
         {
             Id = id;
-            AllocatedNodes.Add(Environment.MachineName);
-            foreach (SchedulerTask task in tasks)
-            {
-                task.Start();
-            }
-            started = true;
+            queued = true;
             Refresh();
+            Task.Delay(SchedulingPassMilliseconds).ContinueWith(_ => Start());
+        }
+
+        private void Start()
+        {
+            lock (tasks)
+            {
+                if (canceled)
+                {
+                    return;
+                }
+                AllocatedNodes.Add(Environment.MachineName);
+                foreach (SchedulerTask task in tasks)
+                {
+                    task.Start();
+                }
+                started = true;
+            }
         }
 
         internal void Cancel()
         {
-            canceled = true;
-            foreach (SchedulerTask task in tasks)
+            lock (tasks)
             {
-                task.Cancel();
+                canceled = true;
+                foreach (SchedulerTask task in tasks)
+                {
+                    task.Cancel();
+                }
+                Refresh();
             }
-            Refresh();
         }
     }
 
@@ -348,6 +381,10 @@ namespace Microsoft.Hpc.Scheduler
 
         internal void Start()
         {
+            if (canceled)
+            {
+                return;
+            }
             var start = new ProcessStartInfo("/bin/sh") { UseShellExecute = false };
             if (!string.IsNullOrEmpty(WorkDirectory))
             {

@@ -50,7 +50,7 @@ public unsafe class ModuleTests
     private static int WaitForEnd(int jobId)
     {
         int status = Module1.wlm_ClusGetJobStatus(jobId);
-        for (int i = 0; i < 200 && status == (int)JobState.Running; i++)
+        for (int i = 0; i < 200 && status != (int)JobState.Finished && status != (int)JobState.Failed && status != (int)JobState.Canceled; i++)
         {
             Thread.Sleep(50);
             status = Module1.wlm_ClusGetJobStatus(jobId);
@@ -175,6 +175,7 @@ public unsafe class ModuleTests
         void* job = NewJob();
         AddTask(job, "sleep 30");
         AddTask(job, "sleep 30");
+        Module1.wlm_JobSetWait(job, 1);
         Assert.Equal(Success, Module1.wlm_JobSubmit(job));
         int id = Module1.wlm_GetJobID(job);
         Assert.Equal((int)JobState.Running, Module1.wlm_ClusGetJobStatus(id));
