@@ -5,7 +5,7 @@ using Microsoft.Hpc.Scheduler.Properties;
 
 internal static class GlobalManaged
 {
-    // The scheduler job that lordatro_hpc_job_status opened last, and its id.
+    // The scheduler job that wlm_hpc_job_status opened last, and its id.
     internal static int _cachedJobID;
     internal static ISchedulerJob _pJob;
 }
@@ -57,7 +57,7 @@ internal partial class Module1
         return Success;
     }
 
-    internal static unsafe int lordatro_hpc_submit_job(wlm_hpc_job_s* jst)
+    internal static unsafe int wlm_hpc_submit_job(wlm_hpc_job_s* jst)
     {
         try
         {
@@ -172,7 +172,7 @@ internal partial class Module1
         return task;
     }
 
-    internal static int lordatro_hpc_job_status(int jobId)
+    internal static int wlm_hpc_job_status(int jobId)
     {
         try
         {
@@ -193,7 +193,7 @@ internal partial class Module1
         }
     }
 
-    internal static int lordatro_hpc_task_status(int jobId, int taskId)
+    internal static int wlm_hpc_task_status(int jobId, int taskId)
     {
         try
         {
@@ -206,7 +206,7 @@ internal partial class Module1
         }
     }
 
-    internal static int lordatro_hpc_kill_job(int jobId)
+    internal static int wlm_hpc_kill_job(int jobId)
     {
         try
         {
@@ -219,7 +219,7 @@ internal partial class Module1
         }
     }
 
-    internal static int lordatro_hpc_kill_task(int jobId, int taskId)
+    internal static int wlm_hpc_kill_task(int jobId, int taskId)
     {
         try
         {
@@ -233,19 +233,19 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe int lordatro_hpc_query_num_cores(sbyte* node)
+    internal static unsafe int wlm_hpc_query_num_cores(sbyte* node)
     {
         ISchedulerNode schedulerNode = OpenNode(node);
         return schedulerNode != null ? schedulerNode.NumberOfCores : SchedulerError;
     }
 
-    internal static unsafe int lordatro_hpc_query_num_sockets(sbyte* node)
+    internal static unsafe int wlm_hpc_query_num_sockets(sbyte* node)
     {
         ISchedulerNode schedulerNode = OpenNode(node);
         return schedulerNode != null ? schedulerNode.NumberOfSockets : SchedulerError;
     }
 
-    internal static unsafe int lordatro_hpc_query_num_cores_per_socket(sbyte* node)
+    internal static unsafe int wlm_hpc_query_num_cores_per_socket(sbyte* node)
     {
         ISchedulerNode schedulerNode = OpenNode(node);
         return schedulerNode != null ? schedulerNode.NumberOfCores / schedulerNode.NumberOfSockets : SchedulerError;

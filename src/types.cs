@@ -44,11 +44,11 @@ internal struct wlm_hpc_task_s
 {
 }
 
-internal struct _lordatro_login_info
+internal struct _wlm_login_info
 {
 }
 
-internal struct _lordatro_auth_package
+internal struct _wlm_auth_package
 {
 }
 

@@ -518,7 +518,7 @@ internal partial class Module1
             int state = *IntAt(jst, JobStateOffset);
             if (state == JobStatePending || state == JobStateSubmitted)
             {
-                *IntAt(jst, JobStatusOffset) = lordatro_hpc_job_status(*IntAt(jst, JobIdOffset));
+                *IntAt(jst, JobStatusOffset) = wlm_hpc_job_status(*IntAt(jst, JobIdOffset));
             }
         }
         *status = *IntAt(jst, JobStatusOffset);
@@ -550,7 +550,7 @@ internal partial class Module1
         *IntAt(job_st, JobStateOffset) = JobStateSubmitted;
         if (*IntAt(job_st, JobSaveOffset) != 1)
         {
-            result = lordatro_hpc_submit_job((wlm_hpc_job_s*)job_st);
+            result = wlm_hpc_submit_job((wlm_hpc_job_s*)job_st);
             if (result < 0)
             {
                 return result;
@@ -613,37 +613,37 @@ internal partial class Module1
 
     internal static unsafe int wlm_ClusQueryNumCores(sbyte* node)
     {
-        return lordatro_hpc_query_num_cores(node);
+        return wlm_hpc_query_num_cores(node);
     }
 
     internal static unsafe int wlm_ClusQueryNumSockets(sbyte* node)
     {
-        return lordatro_hpc_query_num_sockets(node);
+        return wlm_hpc_query_num_sockets(node);
     }
 
     internal static unsafe int wlm_ClusQueryNumCoresPerSocket(sbyte* node)
     {
-        return lordatro_hpc_query_num_cores_per_socket(node);
+        return wlm_hpc_query_num_cores_per_socket(node);
     }
 
     internal static int wlm_ClusKillTask(int job_id, int tsk_id)
     {
-        return lordatro_hpc_kill_task(job_id, tsk_id);
+        return wlm_hpc_kill_task(job_id, tsk_id);
     }
 
     internal static int wlm_ClusKillJob(int job_id)
     {
-        return lordatro_hpc_kill_job(job_id);
+        return wlm_hpc_kill_job(job_id);
     }
 
     internal static int wlm_ClusGetJobStatus(int jobID)
     {
-        return lordatro_hpc_job_status(jobID);
+        return wlm_hpc_job_status(jobID);
     }
 
     internal static int wlm_ClusGetTaskStatus(int jobID, int taskID)
     {
-        return lordatro_hpc_task_status(jobID, taskID);
+        return wlm_hpc_task_status(jobID, taskID);
     }
 
     internal static int wlm_RelVers()
@@ -706,7 +706,7 @@ internal partial class Module1
         return *value != (sbyte)'0';
     }
 
-    internal static void lordatro_hpc_clear_jobcache()
+    internal static void wlm_hpc_clear_jobcache()
     {
         GlobalManaged._cachedJobID = 0;
         GlobalManaged._pJob = null;
@@ -722,91 +722,91 @@ internal partial class Module1
         return -1;
     }
 
-    internal static int lordatro_addCcpTask()
+    internal static int wlm_addCcpTask()
     {
         return -1;
     }
 
-    internal static int lordatro_getCcpNodeProcs()
+    internal static int wlm_getCcpNodeProcs()
     {
         return -1;
     }
 
-    internal static int lordatro_addCcpTaskToJobID()
+    internal static int wlm_addCcpTaskToJobID()
     {
         return -1;
     }
 
-    internal static int lordatro_addEnvVarToTask()
+    internal static int wlm_addEnvVarToTask()
     {
         return -1;
     }
 
-    internal static int lordatro_createCcpJob()
+    internal static int wlm_createCcpJob()
     {
         return -1;
     }
 
-    internal static int lordatro_freeccpjobenv()
+    internal static int wlm_freeccpjobenv()
     {
         return -1;
     }
 
-    internal static int lordatro_freeccptaskenv()
+    internal static int wlm_freeccptaskenv()
     {
         return -1;
     }
 
-    internal static int lordatro_getccpjobresources()
+    internal static int wlm_getccpjobresources()
     {
         return -1;
     }
 
-    internal static int lordatro_getccptaskresources()
+    internal static int wlm_getccptaskresources()
     {
         return -1;
     }
 
-    internal static int lordatro_jobStatus()
+    internal static int wlm_jobStatus()
     {
         return -1;
     }
 
-    internal static int lordatro_killCcpTask()
+    internal static int wlm_killCcpTask()
     {
         return -1;
     }
 
-    internal static int lordatro_setTaskExclusive()
+    internal static int wlm_setTaskExclusive()
     {
         return -1;
     }
 
-    internal static int lordatro_submitCcpJob()
+    internal static int wlm_submitCcpJob()
     {
         return -1;
     }
 
-    internal static int lordatro_taskStatus()
+    internal static int wlm_taskStatus()
     {
         return -1;
     }
 
-    internal static int lordatro_taskFailed()
+    internal static int wlm_taskFailed()
     {
         return -1;
     }
 
-    internal static unsafe _lordatro_login_info* AllocLoginInfo(sbyte* name, sbyte* pass, sbyte* domain)
+    internal static unsafe _wlm_login_info* AllocLoginInfo(sbyte* name, sbyte* pass, sbyte* domain)
     {
-        _lordatro_login_info* info = (_lordatro_login_info*)malloc((uint)Scaled(LoginInfoSize));
+        _wlm_login_info* info = (_wlm_login_info*)malloc((uint)Scaled(LoginInfoSize));
         *PtrAt(info, LoginNameOffset) = _strdup(name);
         *PtrAt(info, LoginPasswordOffset) = _strdup(pass);
         *PtrAt(info, LoginDomainOffset) = _strdup(domain);
         return info;
     }
 
-    internal static unsafe void InitSecPackage(_lordatro_auth_package* cpak)
+    internal static unsafe void InitSecPackage(_wlm_auth_package* cpak)
     {
         *IntAt(cpak, AuthHaveCredentialsOffset) = 0;
         *IntAt(cpak, AuthHaveContextOffset) = 0;
@@ -815,7 +815,7 @@ internal partial class Module1
         *PtrAt(cpak, AuthHandleOffset) = null;
     }
 
-    internal static unsafe void DeleteSecPackage(_lordatro_auth_package* cpak)
+    internal static unsafe void DeleteSecPackage(_wlm_auth_package* cpak)
     {
         if (*IntAt(cpak, AuthHaveContextOffset) != 0)
         {

@@ -288,13 +288,13 @@ public unsafe class ModuleTests
         // Slots of the 32-bit layout: flags at 0 and 4, handles at 8 and 16, the handle at 36.
         IntPtr* package = stackalloc IntPtr[10];
         new Span<IntPtr>(package, 10).Fill(-1);
-        Module1.InitSecPackage((_lordatro_auth_package*)package);
+        Module1.InitSecPackage((_wlm_auth_package*)package);
         Assert.Equal(IntPtr.Zero, package[9]);
         int fd = OpenFile("/dev/null", 0);
         package[0] = 1;
         package[1] = 1;
         package[9] = fd;
-        Module1.DeleteSecPackage((_lordatro_auth_package*)package);
+        Module1.DeleteSecPackage((_wlm_auth_package*)package);
         Assert.Equal((0, 0), ((int)package[0], (int)package[1]));
         Assert.Equal(-1, Fcntl(fd, 1));
     }
