@@ -703,7 +703,7 @@ internal partial class Module1
         {
             return defalt;
         }
-        return *value != (sbyte)'0';
+        return *value != '0';
     }
 
     internal static void wlm_hpc_clear_jobcache()
